@@ -554,6 +554,7 @@ namespace Taldanex.InterfaceFramework
 
         public static void writelog(string s)
         {
+            Console.WriteLine(s);
         }
 
         #region loop run

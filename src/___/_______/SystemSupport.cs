@@ -20,6 +20,7 @@ namespace Taldanex.InterfaceFramework
 		//for log
 		public void writelog(string s)
 		{
+			TaskManager.writelog(s);
 		}
 		public void runningTasks()
 		{
