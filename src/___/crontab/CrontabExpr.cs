@@ -101,7 +101,7 @@ namespace Taldanex.Util
 						catch{
 							continue;
 						}
-						if(val >= v.Start && val < v.End){
+						if(val >= v.Start && val <= v.End){
 							Tvs[c++] = val;
 						}
 					}
@@ -130,9 +130,9 @@ namespace Taldanex.Util
 							continue;
 						}
 						if(cc == 0) {
-							v._values[0] = (bv >= v.Start && bv < v.End ? bv : v.Start);
+							v._values[0] = (bv >= v.Start && bv <= v.End ? bv : v.Start);
 						} else if(cc == 1) {
-							v._values[1] = (bv >= v.Start && bv < v.End ? bv : v.End);
+							v._values[1] = (bv >= v.Start && bv <= v.End ? bv : v.End);
 						}
 						cc++;
 					}
@@ -146,7 +146,7 @@ namespace Taldanex.Util
 					catch {
 						ok = false;
 					}
-					if (ok && val >= v.Start && val < v.End) {
+					if (ok && val >= v.Start && val <= v.End) {
 						v._values = new int[1];
 						v._values [0] = val;
 					}
