@@ -84,7 +84,6 @@ namespace Taldanex.InterfaceFramework
                 QueueMessage _qeMe;
                 _qeMe.egg = egg;
                 _qeMe.messageType = _eggDefine.mesType;
-                TaskManager._eggMessage.Add(_qeMe);
 
                 this._thread = Thread.CurrentThread;
                 this._thread.Name = _eggDefine.taskid;
@@ -93,6 +92,7 @@ namespace Taldanex.InterfaceFramework
                 this._eggInstance = egg;
                 lock (TaskManager.eggMgt)
                 {
+                    TaskManager._eggMessage.Add(_qeMe);
                     TaskManager.eggMgt.Add(this);
                 }
                 egg.Basket = TaskManager.eggSupport;
