@@ -9,9 +9,11 @@ namespace TaskManagerServices.Tests
 		// Parse keeps the ticks below a millisecond of now
 		static TimeSpan Precision = TimeSpan.FromMilliseconds(1);
 
+		// the minute of the hour nearest to now's minute
 		static DateTime Nearest(DateTime now, int[] minutes)
 		{
 			DateTime hour = now.Date.AddHours(now.Hour);
+			now = hour.AddMinutes(now.Minute);
 			DateTime best = hour.AddMinutes(minutes[0]);
 			foreach (int m in minutes)
 			{
