@@ -53,12 +53,12 @@ namespace Taldanex.InterfaceFramework
 
         private static void WriteData(object sender, EggDataEventArgs e)
         {
-            Console.WriteLine(e.DataType + ":" + e.Data);
+            TaskManager.writelog(e.DataType + ":" + e.Data);
         }
 
         private static void WriteMessage(object sender, EggMessageEventArgs e)
         {
-            Console.WriteLine("message " + e.MessageType + ":" + e.Message);
+            TaskManager.writelog("message " + e.MessageType + ":" + e.Message);
         }
     }
 }
