@@ -7,6 +7,7 @@ using System.Xml;
 using Taldanex.InterfaceFramework.Common;
 using System.Collections;
 using System.Security.AccessControl;
+using System.Security.Principal;
 using System.Threading;
 using System.IO; 
 using Taldanex.Util;
@@ -128,7 +129,7 @@ namespace Taldanex.InterfaceFramework
                 try
                 {
                     dSecurity.RemoveAccessRuleAll(new FileSystemAccessRule("Everyone", FileSystemRights.FullControl, AccessControlType.Deny));
-                    dSecurity.AddAccessRule(new FileSystemAccessRule("Everyone", FileSystemRights.FullControl, AccessControlType.Allow));
+                    dSecurity.AddAccessRule(new FileSystemAccessRule(WindowsIdentity.GetCurrent().User, FileSystemRights.FullControl, AccessControlType.Allow));
                     dInfo.SetAccessControl(dSecurity);
                 }
                 catch (Exception)
@@ -155,7 +156,7 @@ namespace Taldanex.InterfaceFramework
                     try
                     {
                         dSecurity.RemoveAccessRuleAll(new FileSystemAccessRule("Everyone", FileSystemRights.FullControl, AccessControlType.Deny));
-                        dSecurity.AddAccessRule(new FileSystemAccessRule("Everyone", FileSystemRights.FullControl, AccessControlType.Allow));
+                        dSecurity.AddAccessRule(new FileSystemAccessRule(WindowsIdentity.GetCurrent().User, FileSystemRights.FullControl, AccessControlType.Allow));
                         dInfo.SetAccessControl(dSecurity);
                     }
                     catch (Exception)
@@ -176,7 +177,7 @@ namespace Taldanex.InterfaceFramework
 
         private static ArrayList tempEggs { get { return TaskManager._tempEggs; } }
 
-        private static ArrayList _eggDefines = new ArrayList();
+        private static ArrayList _eggDefines = ArrayList.Synchronized(new ArrayList());
         private static ArrayList _tempEggs = new ArrayList();
 
         public static event EggDataEventHandler _managerEvent;
@@ -223,11 +224,14 @@ namespace Taldanex.InterfaceFramework
             string[] ss = s.Split('|');
             if (ss[0] != "0")
             {
-                foreach (QueueMessage q in _eggMessage)
+                lock (TaskManager.eggMgt)
                 {
-                    if (q.messageType == ss[0] && q.egg != null)
+                    foreach (QueueMessage q in _eggMessage)
                     {
-                        q.egg._ProcessMessage(ss[1]);
+                        if (q.messageType == ss[0] && q.egg != null)
+                        {
+                            q.egg._ProcessMessage(ss[1]);
+                        }
                     }
                 }
             }
@@ -566,7 +570,7 @@ namespace Taldanex.InterfaceFramework
             {
                 #region
                 DateTime dt = DateTime.Now;
-				foreach (EggDefine ed in TaskManager.EggDefines)
+				foreach (EggDefine ed in (ArrayList)TaskManager.EggDefines.Clone())
 				{                   
                     if (ed.cyctype == 1)
                     {
@@ -963,7 +967,7 @@ namespace Taldanex.InterfaceFramework
         public ArrayList findEggDefines(string type)
         {
             ArrayList eggDefines = new ArrayList();
-            foreach (EggDefine ed in TaskManager.EggDefines)
+            foreach (EggDefine ed in (ArrayList)TaskManager.EggDefines.Clone())
             {
                 if (ed.type.Trim().ToUpper() == type.Trim().ToUpper())
                 {

@@ -84,6 +84,10 @@ namespace TaskManagerServices.Tests
 		public void _ProcessMessage(string message)
 		{
 			Say("got " + message);
+			if (message == "slow")
+			{
+				Thread.Sleep(10000);
+			}
 			EggMessageEvent(this, new EggMessageEventArgs(message + " from " + _name, "reply"));
 		}
 

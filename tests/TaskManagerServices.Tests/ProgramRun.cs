@@ -90,6 +90,23 @@ namespace TaskManagerServices.Tests
 			WaitFor("egg:sched begin", 120);
 			WaitFor("egg:tom stopped", 120);
 			WaitFor("egg:qB end", 60);
+			// a schedule that takes the loop a while to read, and lines typed while it reads
+			Pack("slow", "ProbeEgg", "normal", "<cyctype>1</cyctype><cyc>${sch(" + Numbers(0, 59) + "," + Numbers(0, 23) + ","
+				+ Numbers(1, 31) + "," + Numbers(1, 12) + ",*," + Numbers(2001, 2030) + ")}</cyc>");
+			Pack("late", "ProbeEgg", "normal", "");
+			Send("0:slow");
+			WaitFor("add:slow", 30);
+			int turns = Count("出现其他类型T:unknown") + 1;
+			DateTime end = DateTime.Now.AddSeconds(30);
+			while (Count("出现其他类型T:unknown") <= turns && DateTime.Now < end)
+			{
+				Thread.Sleep(50);
+			}
+			Send("0:late");
+			Send("m2|slow");
+			Send("m2|again");
+			WaitFor("egg:msgB got again", 60);
+			WaitFor("egg:late begin", 30);
 			lock (_lines)
 			{
 				CloseIndex = _lines.Count;
@@ -111,6 +128,16 @@ namespace TaskManagerServices.Tests
 				+ "<type>TaskManagerServices.Tests." + type + "</type><concurrent>1</concurrent><mesType>x</mesType></task></tasks>";
 			RarWriter.Write(Path.Combine(Dir, "corefile/rar/" + name + ".rar"), new string[] { name + ".xml", EggDll },
 				new byte[][] { Encoding.UTF8.GetBytes(xml), File.ReadAllBytes(dll) });
+		}
+
+		static string Numbers(int from, int to)
+		{
+			string[] numbers = new string[to - from + 1];
+			for (int i = 0; i < numbers.Length; i++)
+			{
+				numbers[i] = (from + i).ToString();
+			}
+			return string.Join(" ", numbers);
 		}
 
 		void OnOutput(object sender, DataReceivedEventArgs e)

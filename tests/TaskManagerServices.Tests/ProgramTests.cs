@@ -32,6 +32,7 @@ namespace TaskManagerServices.Tests
 			Has("msgA已经在运行!");
 			Assert.Equal(1, run.Count("egg:msgA begin"));
 			Has("T nothere解压出现问题!");
+			Has("egg:late begin");
 		}
 
 		[Fact]
@@ -66,6 +67,7 @@ namespace TaskManagerServices.Tests
 			Assert.Equal(-1, run.Index("egg:msgA got world"));
 			Assert.Equal(-1, run.Index("egg:msgB got hello"));
 			Has("message reply:hello from msgA");
+			Has("egg:msgB got again");
 		}
 
 		[Fact]

@@ -39,6 +39,7 @@ namespace TaskManagerServices.Tests
 			Assert.Equal(Nearest(now, new int[] { 10, 11, 12, 13, 14, 15, 16, 17, 18, 19, 20 }), CrontabExpr.Parse("${sch(10-20,*,*,*,*,*)}"), Precision);
 			Assert.Equal(now.Date.AddHours(now.Hour).AddMinutes(now.Minute), CrontabExpr.Parse("${sch(*,*,*,*,*,*)}"), Precision);
 			Assert.InRange(CrontabExpr.Parse("every day"), now, now.AddSeconds(5));
+			Assert.InRange(CrontabExpr.Parse("${sch(0,8,*,*,*,*"), now, now.AddSeconds(5));
 		}
 	}
 

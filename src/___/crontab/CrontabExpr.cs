@@ -21,6 +21,9 @@ namespace Taldanex.Util
 			dt = dt.AddMilliseconds (-dt.Millisecond);
 		
 			int endIdx = expr.IndexOf (")}", startIdx);
+			if (endIdx < 0) {
+				return DateTime.Now;
+			}
 			if (startIdx == endIdx) {
 				return dt;
 			}
