@@ -96,12 +96,8 @@ namespace TaskManagerServices.Tests
 			Pack("late", "ProbeEgg", "normal", "");
 			Send("0:slow");
 			WaitFor("add:slow", 30);
-			int turns = Count("出现其他类型T:unknown") + 1;
-			DateTime end = DateTime.Now.AddSeconds(30);
-			while (Count("出现其他类型T:unknown") <= turns && DateTime.Now < end)
-			{
-				Thread.Sleep(50);
-			}
+			// the second turn from here reads the list with slow in it, just after this line
+			WaitFor("出现其他类型T:unknown", Count("出现其他类型T:unknown") + 2, 30);
 			Send("0:late");
 			Send("m2|slow");
 			Send("m2|again");
@@ -160,10 +156,15 @@ namespace TaskManagerServices.Tests
 
 		void WaitFor(string text, int seconds)
 		{
+			WaitFor(text, 1, seconds);
+		}
+
+		void WaitFor(string text, int count, int seconds)
+		{
 			DateTime end = DateTime.Now.AddSeconds(seconds);
-			while (Index(text) < 0 && DateTime.Now < end && !_process.HasExited)
+			while (Count(text) < count && DateTime.Now < end && !_process.HasExited)
 			{
-				Thread.Sleep(200);
+				Thread.Sleep(50);
 			}
 		}
 
