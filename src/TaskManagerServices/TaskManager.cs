@@ -82,9 +82,9 @@ namespace Taldanex.InterfaceFramework
                 egg.EggDataEvent += TaskManager.EggDataEventHandlerInstance;
                 egg.EggMessageEvent += TaskManager.EggMessageEventHandlerInstance;
 
-                QueueMessage _qeMe;
-                _qeMe.egg = egg;
-                _qeMe.messageType = _eggDefine.mesType;
+                QueueMessage queueMessage;
+                queueMessage.egg = egg;
+                queueMessage.messageType = _eggDefine.mesType;
 
                 this._thread = Thread.CurrentThread;
                 this._thread.Name = _eggDefine.taskid;
@@ -93,7 +93,7 @@ namespace Taldanex.InterfaceFramework
                 this._eggInstance = egg;
                 lock (TaskManager.eggMgt)
                 {
-                    TaskManager._eggMessage.Add(_qeMe);
+                    TaskManager._eggMessage.Add(queueMessage);
                     TaskManager.eggMgt.Add(this);
                 }
                 egg.Basket = TaskManager.eggSupport;
